@@ -156,8 +156,9 @@ namespace HammerThrow
             _extraKey  = Config.Bind("3 - Animation", "ExtraKey", KeyCode.None, "Optional keyboard key that also triggers the throw (middle mouse always works).");
 
             _harmony = new Harmony(Guid);
-            // Only the attack block is patched with Harmony.
+            // The attack block and the attack-event filter are both patched with Harmony.
             _harmony.PatchAll(typeof(AttackBlockPatch));
+            _harmony.PatchAll(typeof(AttackEventPatch));
 
             Logger.LogInfo("HammerThrow 1.11.0 loaded.");
         }

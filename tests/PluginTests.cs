@@ -84,12 +84,26 @@ namespace HammerThrow.Tests
             Assert.Contains("## How far the hammer flies before turning back (meters).\n# Acceptable value range: From 3 to 60\nMaxRange = 25", cfg);
             Assert.Contains("HammerThrow 1.11.0 loaded.", _log.ToString());
             Assert.Equal(1, PrefixCount(AttackInput));
+            Assert.Equal(1, PrefixCount(AttackTrigger));
 
             File.WriteAllText(CfgPath, cfg.Replace("MaxRange = 25", "MaxRange = 500"));
             UnityEngine.Object.Destroy(_loader);
             Assert.Equal(0, PrefixCount(AttackInput));
+            Assert.Equal(0, PrefixCount(AttackTrigger));
             Load();
             Assert.Contains("MaxRange = 60", File.ReadAllText(CfgPath));
+        }
+
+        [Fact]
+        public void J6_ThrowLandsNoMeleeSwingWhileOthersStillHit()
+        {
+            _world.Creature.transform.position = new Vector3(0f, 0f, 1.5f);
+            Run(1f, KeyCode.Mouse2);
+            _world.Creature.OnAttackTrigger();
+            Assert.Equal(100f - 12f, _world.Player.m_health);
+            Run(3f);
+            // Only the thrown hammer's two passes, 80 blunt x 0.75 each, and no swing of 80.
+            Assert.Equal(300f - 2 * 60f, _world.Creature.m_health);
         }
     }
 }
