@@ -17,13 +17,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
     }
 
@@ -84,16 +82,9 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; }
-        public string Key { get; }
-        public ConfigDescription Description { get; }
-
-        protected ConfigEntryBase(string section, string key, ConfigDescription description)
-        {
-            Section = section;
-            Key = key;
-            Description = description;
-        }
+        public string Section { get; internal set; }
+        public string Key { get; internal set; }
+        public ConfigDescription Description { get; internal set; }
 
         /// <summary>The value as the file holds it.</summary>
         internal abstract string Text { get; set; }
@@ -102,8 +93,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T _value;
-
-        internal ConfigEntry(string section, string key, ConfigDescription description) : base(section, key, description) { }
 
         /// <summary>A value outside the entry's acceptable range is clamped to it.</summary>
         public T Value
@@ -141,7 +130,7 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T>(section, key, description) { Value = defaultValue };
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
             if (_saved.TryGetValue(section + "/" + key, out string text)) entry.Text = text;
             _entries.Add(entry);
             Save();
