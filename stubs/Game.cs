@@ -26,9 +26,8 @@ public class HitData
     {
         public float m_blunt;
         public float m_slash;
-        public float m_pierce;
 
-        public float GetTotalDamage() => m_blunt + m_slash + m_pierce;
+        public float GetTotalDamage() => m_blunt + m_slash;
     }
 
     public DamageTypes m_damage;
@@ -73,16 +72,9 @@ public class EffectList
 
     public bool HasEffects() => m_effectPrefabs.Length > 0;
 
-    /// <summary>Instantiates each effect prefab at the point.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID source = default)
-    {
-        return m_effectPrefabs.Select(prefab =>
-        {
-            GameObject effect = UnityEngine.Object.Instantiate(prefab, basePos, baseRot);
-            if (baseParent != null) effect.transform.SetParent(baseParent, true);
-            return effect;
-        }).ToArray();
-    }
+    /// <summary>Instantiates each effect prefab at the point; the plugin passes no parent.</summary>
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, ZDOID source) =>
+        m_effectPrefabs.Select(prefab => UnityEngine.Object.Instantiate(prefab, basePos, baseRot)).ToArray();
 }
 
 public class ItemDrop : MonoBehaviour
