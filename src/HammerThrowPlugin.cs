@@ -349,6 +349,8 @@ namespace HammerThrow
 
         private void StartFlight(Player player, ItemDrop.ItemData weapon)
         {
+            // A weapon switched during the wind-up is not thrown in the hammer's place.
+            if (RightItem.Invoke(player) != weapon) return;
             VisEquipment vis = Vis.Invoke(player);
             if (vis == null) return;
             GameObject original = RightInstance.Invoke(vis);
