@@ -36,7 +36,7 @@ namespace HammerThrow
         private static ConfigEntry<float> _spinDirection;
         private static ConfigEntry<float> _launchFraction;
         private static ConfigEntry<bool> _launchAtPeak;
-        private static ConfigEntry<float> _launchExtra;
+        private static ConfigEntry<float> _launchDelaySeconds;
         private static ConfigEntry<SpinAxisMode> _spinAxis;
         private static ConfigEntry<float> _modelRoll;
         // Debug
@@ -130,7 +130,7 @@ namespace HammerThrow
             _overrideAnimation = Config.Bind("3 - Animation", "ThrowAnimation", "",     "Animator trigger for the throw. Empty = use the weapon's own secondary attack.");
             _launchAtPeak = Config.Bind("1 - General", "LaunchAtPeak", false, "Throw when the hand reaches the top of the motion (off = use LaunchDelaySeconds).");
 
-            _launchExtra = Config.Bind("1 - General", "LaunchDelaySeconds", 1.3f,
+            _launchDelaySeconds = Config.Bind("1 - General", "LaunchDelaySeconds", 1.3f,
                 new ConfigDescription("Seconds after the throw animation starts before the hammer leaves the hand.",
                     new AcceptableValueRange<float>(0f, 4f)));
             _spinAxis = Config.Bind("1 - General", "SpinAxis", SpinAxisMode.Tumble, "Which axis the thrown hammer spins around.");
@@ -223,7 +223,7 @@ namespace HammerThrow
                 if (_launchAtPeak.Value && !_pending.PeakHandled && HandReachedPeak(_pending, player))
                 {
                     _pending.PeakHandled = true;
-                    _pending.LaunchTime = Time.time + Mathf.Max(0f, _launchExtra.Value);
+                    _pending.LaunchTime = Time.time + Mathf.Max(0f, _launchDelaySeconds.Value);
                 }
                 if (Time.time >= _pending.LaunchTime)
                 {
@@ -328,7 +328,7 @@ namespace HammerThrow
                 Weapon    = wielded,
                 StartTime = Time.time,
                 LaunchTime = Time.time + (_launchAtPeak.Value ? ComputeLaunchDelay(player, wielded)
-                                                              : Mathf.Max(0f, _launchExtra.Value)),
+                                                              : Mathf.Max(0f, _launchDelaySeconds.Value)),
                 PeakY     = float.MinValue,
             };
         }
