@@ -160,7 +160,7 @@ namespace HammerThrow
             _harmony.PatchAll(typeof(AttackBlockPatch));
             _harmony.PatchAll(typeof(AttackEventPatch));
 
-            Logger.LogInfo("HammerThrow 1.11.0 loaded.");
+            Logger.LogInfo($"{Name} {Version} loaded.");
         }
 
         [HarmonyPatch(typeof(Player), "PlayerAttackInput")]
